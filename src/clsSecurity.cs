@@ -60,5 +60,6 @@ public class clsSecurity
 
     public static void WriteEventLog(string xLOG)
     {
+        System.Diagnostics.EventLog.WriteEntry("Service", xLOG, System.Diagnostics.EventLogEntryType.Error);
     }
 }
