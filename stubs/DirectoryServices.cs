@@ -22,7 +22,7 @@ namespace System.DirectoryServices
             this.password = password;
         }
 
-        internal DirectoryEntry(string path, string username, string password, string[] account) : this(path, username, password)
+        internal DirectoryEntry(string path, string[] account) : this(path, null, null)
         {
             this.account = account;
         }
@@ -113,7 +113,7 @@ namespace System.DirectoryServices
                 return null;
             string user = Regex.Replace(m.Groups[1].Value, @"\\([0-9a-fA-F]{2})", e => ((char)Convert.ToInt32(e.Groups[1].Value, 16)).ToString());
             string[] a = DirectoryEntry.Find(searchRoot.Domain, user);
-            return a == null ? null : new SearchResult(new DirectoryEntry("LDAP://" + searchRoot.Domain + "/CN=" + a[1], a[1], a[2], a));
+            return a == null ? null : new SearchResult(new DirectoryEntry("LDAP://" + searchRoot.Domain + "/CN=" + a[1], a));
         }
     }
 
