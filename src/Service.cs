@@ -25,26 +25,35 @@ public class Service : System.Web.Services.WebService
         try
         {
             SqlConnection.ClearAllPools();
-            for (int i = 0; i < clsConn.ArrayConn.Length; i ++)
+            lock (clsConn.ArrayConn)
             {
-                if (clsConn.ArrayConn[i].SQLConn != null && clsConn.ArrayConn[i].LastTimeAccess.AddSeconds(60) < DateTime.Now)
+                for (int i = 0; i < clsConn.ArrayConn.Length; i ++)
                 {
-                    clsConn.ArrayConn[i].SQLConn.Close();
+                    if (clsConn.ArrayConn[i].SQLConn != null && clsConn.ArrayConn[i].LastTimeAccess.AddSeconds(60) < DateTime.Now)
+                    {
+                        clsConn.ArrayConn[i].SQLConn.Close();
+                        clsConn.ArrayConn[i].SQLConn = null;
+                    }
                 }
-            }
-            SqlConnection SQLConn = new SqlConnection(clsConn.myConnADOString);
-            SQLConn.Open();
-            int iConnection = 0;
-            for (; iConnection < clsConn.ArrayConn.Length; iConnection++)
-            {
-                if (clsConn.ArrayConn[iConnection].SQLConn == null)
+                SqlConnection SQLConn = new SqlConnection(clsConn.myConnADOString);
+                SQLConn.Open();
+                int iConnection = 0;
+                for (; iConnection < clsConn.ArrayConn.Length; iConnection++)
                 {
-                    clsConn.ArrayConn[iConnection].SQLConn = SQLConn;
-                    clsConn.ArrayConn[iConnection].LastTimeAccess = DateTime.Now;
-                    break;
+                    if (clsConn.ArrayConn[iConnection].SQLConn == null)
+                    {
+                        clsConn.ArrayConn[iConnection].SQLConn = SQLConn;
+                        clsConn.ArrayConn[iConnection].LastTimeAccess = DateTime.Now;
+                        break;
+                    }
                 }
+                if (iConnection == clsConn.ArrayConn.Length)
+                {
+                    SQLConn.Close();
+                    throw new Exception("\r" + "\r" + "WebService không còn chỗ cho kết nối mới đến cơ sở dữ liệu!" + "\r" + "\r");
+                }
+                return iConnection.ToString();
             }
-            return iConnection.ToString();
         }
         catch (Exception ex)
         {
@@ -106,7 +115,7 @@ public class Service : System.Web.Services.WebService
                 clsConn.ArrayConn[myIndex].SQLConn = SQLConn;
             }
             clsConn.ArrayConn[myIndex].LastTimeAccess = DateTime.Now;
-            clsConn.myTrans = clsConn.ArrayConn[myIndex].SQLConn.BeginTransaction();
+            clsConn.ArrayConn[myIndex].myTrans = clsConn.ArrayConn[myIndex].SQLConn.BeginTransaction();
         }
         catch (Exception ex)
         {
@@ -145,7 +154,7 @@ public class Service : System.Web.Services.WebService
             if (clsConn.ArrayConn[myIndex].SQLConn.State == ConnectionState.Open)
             {
                 clsConn.ArrayConn[myIndex].LastTimeAccess = DateTime.Now;
-                clsConn.myTrans.Commit();
+                clsConn.ArrayConn[myIndex].myTrans.Commit();
             }
         }
         catch (Exception ex)
@@ -185,7 +194,7 @@ public class Service : System.Web.Services.WebService
             if (clsConn.ArrayConn[myIndex].SQLConn.State == ConnectionState.Open)
             {
                 clsConn.ArrayConn[myIndex].LastTimeAccess = DateTime.Now;
-                clsConn.myTrans.Rollback();
+                clsConn.ArrayConn[myIndex].myTrans.Rollback();
             }
         }
         catch (Exception ex)
@@ -241,10 +250,10 @@ public class Service : System.Web.Services.WebService
             SqlCommand cmd = new SqlCommand();
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = clsSecurity.Decrypt(COINTEL);
-            cmd.CommandTimeout = 180000;
+            cmd.CommandTimeout = 180;
             cmd.Connection = clsConn.ArrayConn[myIndex].SQLConn;
             if (COCLEVER)
-                cmd.Transaction = clsConn.myTrans;
+                cmd.Transaction = clsConn.ArrayConn[myIndex].myTrans;
             dta.SelectCommand = cmd;
             dta.Fill(dts);
             return dts;
@@ -302,10 +311,10 @@ public class Service : System.Web.Services.WebService
             SqlCommand cmd = new SqlCommand();
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = clsSecurity.Decrypt(COINTEL);
-            cmd.CommandTimeout = 180000;
+            cmd.CommandTimeout = 180;
             cmd.Connection = clsConn.ArrayConn[myIndex].SQLConn;
             if (COCLEVER)
-                cmd.Transaction = clsConn.myTrans;
+                cmd.Transaction = clsConn.ArrayConn[myIndex].myTrans;
             dta.SelectCommand = cmd;
             dta.Fill(dts);
             StringWriter writer = new StringWriter();
@@ -363,10 +372,10 @@ public class Service : System.Web.Services.WebService
             SqlCommand cmd = new SqlCommand();
             cmd.Connection = clsConn.ArrayConn[myIndex].SQLConn;
             if (COCLEVER)
-                cmd.Transaction = clsConn.myTrans;
+                cmd.Transaction = clsConn.ArrayConn[myIndex].myTrans;
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = clsSecurity.Decrypt(COINTEL);
-            cmd.CommandTimeout = 180000;
+            cmd.CommandTimeout = 180;
             if (CONAME != null)
             {
                 for (int j = 0; j < CONAME.Length; j ++)
@@ -470,9 +479,11 @@ public class Service : System.Web.Services.WebService
         int iAd = 0;
         try
         {
-            DirectoryEntry de = new DirectoryEntry("LDAP://" + domain, userName, password);
-            object native = de.NativeObject;
-            iAd = 1;
+            using (DirectoryEntry de = new DirectoryEntry("LDAP://" + domain, userName, password))
+            {
+                object native = de.NativeObject;
+                iAd = 1;
+            }
         }
         catch (Exception ex)
         {

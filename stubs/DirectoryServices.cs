@@ -9,7 +9,7 @@ using System.Web;
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         static List<string[]> accounts;
         readonly string path, username, password;
@@ -90,6 +90,11 @@ namespace System.DirectoryServices
         }
 
         public void CommitChanges()
+        {
+        }
+
+        // Holds no connection to release.
+        public void Dispose()
         {
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -52,6 +53,30 @@ public class DatabaseTests
         Assert.NotEqual(Soap.Call("", "SS").Value, Soap.Call("", "SS").Value);
     }
 
+    // The cases below call the service's class in this process, where the slots can be set up.
+    [Fact]
+    public void SS_gives_out_again_the_slot_of_a_connection_idle_over_a_minute()
+    {
+        int slot = int.Parse(new Service().SS());
+        clsConn.ArrayConn[slot].LastTimeAccess = DateTime.Now.AddSeconds(-61);
+        Assert.Equal(slot.ToString(), new Service().SS());
+    }
+
+    [Fact]
+    public void SS_fails_when_every_slot_is_taken()
+    {
+        var free = Enumerable.Range(0, clsConn.ArrayConn.Length).Where(i => clsConn.ArrayConn[i].SQLConn == null).ToList();
+        free.ForEach(i => clsConn.ArrayConn[i] = new clsConn.structConnection { SQLConn = new SqlConnection(), LastTimeAccess = DateTime.Now });
+        try
+        {
+            Assert.Throws<Exception>(() => new Service().SS());
+        }
+        finally
+        {
+            free.ForEach(i => clsConn.ArrayConn[i].SQLConn = null);
+        }
+    }
+
     [Fact]
     public void ST_closes_the_sessions_connection_and_GD_opens_another()
     {
@@ -67,13 +92,18 @@ public class DatabaseTests
     {
         string office = SS(), other = SS();
         AF(office, "CREATE TABLE tr (x INTEGER)", false);
+        AF(other, "CREATE TEMP TABLE mine (x INTEGER)", false);
         Call("BG", office);
+        Call("BG", other);
         Assert.Equal(1, AF(office, "INSERT INTO tr VALUES (1)", true));
+        Assert.Equal(1, AF(other, "INSERT INTO mine VALUES (1)", true));
         Call("CM", office);
+        Call("RB", other);
         Call("BG", office);
         Assert.Equal(1, AF(office, "INSERT INTO tr VALUES (2)", true));
         Call("RB", office);
         Assert.Equal(new object[] { 1L }, GD(other, "SELECT x FROM tr").Rows.Cast<DataRow>().Select(r => r[0]));
+        Assert.Empty(GD(other, "SELECT x FROM mine").Rows);
     }
 
     [Fact]
