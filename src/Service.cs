@@ -35,9 +35,12 @@ public class Service : System.Web.Services.WebService
                         clsConn.ArrayConn[i].SQLConn = null;
                     }
                 }
-                SqlConnection SQLConn = new SqlConnection(clsConn.myConnADOString);
-                SQLConn.Open();
-                int iConnection = 0;
+            }
+            SqlConnection SQLConn = new SqlConnection(clsConn.myConnADOString);
+            SQLConn.Open();
+            int iConnection = 0;
+            lock (clsConn.ArrayConn)
+            {
                 for (; iConnection < clsConn.ArrayConn.Length; iConnection++)
                 {
                     if (clsConn.ArrayConn[iConnection].SQLConn == null)
@@ -47,13 +50,13 @@ public class Service : System.Web.Services.WebService
                         break;
                     }
                 }
-                if (iConnection == clsConn.ArrayConn.Length)
-                {
-                    SQLConn.Close();
-                    throw new Exception("\r" + "\r" + "WebService không còn chỗ cho kết nối mới đến cơ sở dữ liệu!" + "\r" + "\r");
-                }
-                return iConnection.ToString();
             }
+            if (iConnection == clsConn.ArrayConn.Length)
+            {
+                SQLConn.Close();
+                throw new Exception("\r" + "\r" + "WebService không còn chỗ cho kết nối mới đến cơ sở dữ liệu!" + "\r" + "\r");
+            }
+            return iConnection.ToString();
         }
         catch (Exception ex)
         {
