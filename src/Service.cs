@@ -391,8 +391,7 @@ public class Service : System.Web.Services.WebService
                     cmd.Parameters.Add(myParam);
                 }
             }
-            int i = cmd.ExecuteNonQuery();
-            return i;
+            return cmd.ExecuteNonQuery();
         }
         catch (Exception ex)
         {
@@ -431,8 +430,7 @@ public class Service : System.Web.Services.WebService
         string serviceURL = WebConfigurationManager.ConnectionStrings["strADServiceURL"].ConnectionString;
         if (String.IsNullOrEmpty(serviceURL))
         {
-            int iAd = Authenticate(userName, password, domain);
-            return iAd;
+            return Authenticate(userName, password, domain);
         }
         else
         {
@@ -459,8 +457,7 @@ public class Service : System.Web.Services.WebService
         string serviceURL = WebConfigurationManager.ConnectionStrings["strADServiceURL"].ConnectionString;
         if (String.IsNullOrEmpty(serviceURL))
         {
-            int iResetPass = ResetPass(userName, OldPassword, NewPassword, domain);
-            return iResetPass;
+            return ResetPass(userName, OldPassword, NewPassword, domain);
         }
         else
         {
@@ -514,8 +511,7 @@ public class Service : System.Web.Services.WebService
                     DirectoryEntry usr = result.GetDirectoryEntry();
                     if (usr != null)
                     {
-                        object[] values = new object[2] { Oldpassword, Newpassword };
-                        usr.Invoke("ChangePassword", values);
+                        usr.Invoke("ChangePassword", new object[] { Oldpassword, Newpassword });
                         usr.CommitChanges();
                         iResetPass = 1;
                     }
