@@ -19,17 +19,15 @@ public class clsSecurity
 
     public static string ConvertFromBase64(string strSource)
     {
-        byte[] b;
-        b = Convert.FromBase64String(strSource);
+        byte[] b = Convert.FromBase64String(strSource);
         return System.Text.Encoding.Unicode.GetString(b);
     }
 
     public static string Encrypt(string source)
     {
-        byte[] key;
         byte[] arrPlaintext = System.Text.Encoding.UTF8.GetBytes(source);
         MD5CryptoServiceProvider objHashMD5 = new MD5CryptoServiceProvider();
-        key = objHashMD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(EncryptKey));
+        byte[] key = objHashMD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(EncryptKey));
         objHashMD5.Clear();
         TripleDESCryptoServiceProvider objDESCrypto = new TripleDESCryptoServiceProvider();
         objDESCrypto.Key = key;
@@ -43,10 +41,9 @@ public class clsSecurity
 
     public static string Decrypt(string source)
     {
-        byte[] key;
         byte[] arrInput = Convert.FromBase64String(source);
         MD5CryptoServiceProvider objHashMD5 = new MD5CryptoServiceProvider();
-        key = objHashMD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(EncryptKey));
+        byte[] key = objHashMD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(EncryptKey));
         objHashMD5.Clear();
         TripleDESCryptoServiceProvider objDESCrypto = new TripleDESCryptoServiceProvider();
         objDESCrypto.Key = key;
